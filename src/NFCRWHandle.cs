@@ -885,7 +885,7 @@ namespace NfcReadWrite.NfcHandle
         /// </summary>
         public static void saveLog(String logContent)
         {
-            string folderPath = System.Environment.CurrentDirectory + "\\Log"; ;
+            string folderPath = Path.Combine(System.Environment.CurrentDirectory, "Log"); ;
             if (!Directory.Exists(folderPath))
             {
                 Directory.CreateDirectory(folderPath);
@@ -910,7 +910,7 @@ namespace NfcReadWrite.NfcHandle
             }
 
             // One file per calendar day, named writeLog-yyyyMMdd.log.
-            string fPath = folderPath + "\\writeLog-" + now.Year.ToString("D4") + now.Month.ToString("D2") + now.Day.ToString("D2") + ".log";
+            string fPath = Path.Combine(folderPath, "writeLog-" + now.Year.ToString("D4") + now.Month.ToString("D2") + now.Day.ToString("D2") + ".log");
             if (!File.Exists(fPath))
             {
                 FileStream fs = File.Create(fPath);

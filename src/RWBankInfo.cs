@@ -1,4 +1,5 @@
 using NfcReadWrite.JsonConfigure;
+using NfcReadWrite.NfcHandle.Base;
 using System;
 using System.Collections.Generic;
 using System.Linq;
