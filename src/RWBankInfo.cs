@@ -876,10 +876,8 @@ namespace NfcReadWrite.NfcHandle
                         message = "Read data error. Please try again.";
                         return false;
                     }
-                    // Only the first hex digit of the reply is parsed, so type ranges 0..15. It
-                    // can never equal 255, which means the invalid-content check below never
-                    // triggers.
-                    type = Convert.ToByte(content.Substring(0,1), 16);
+                    // The first byte of the reply is the type; 0xFF means blank content.
+                    type = Convert.ToByte(content.Substring(0,2), 16);
                     if (type == 255)
                     {
                         message = "Content Invalid. Maybe you need to keep the NFC reader steady,or power driver to init content";
@@ -942,8 +940,8 @@ namespace NfcReadWrite.NfcHandle
                                 }
                                 continue;
                             }
-                            // This also reads a single hex digit, so type is at most 15.
-                            type = Convert.ToByte(content.Substring(0, 1),16);
+                            // The same first byte as above.
+                            type = Convert.ToByte(content.Substring(0, 2),16);
                             if (type == 255)
                             {
                                 isContinue = messageDisplay(mute ? null : "Content Invalid. Maybe you need to keep the NFC reader steady,or power driver to init content", mute ? 0 : -1);

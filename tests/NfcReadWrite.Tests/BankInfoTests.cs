@@ -10,9 +10,9 @@ namespace NfcReadWrite.Tests
         [Fact]
         public void ValidBankIsSplitIntoContentIndexAndCrc()
         {
-            var bank = BankInfo.CreatBankInfor(TagImage.Bank(TagImage.Content(28), 0x0102), 3, 0x40);
+            var bank = BankInfo.CreatBankInfor(Tag.Bank(Tag.Content(28), 0x0102), 3, 0x40);
 
-            Assert.Equal(TagImage.Content(28), bank.Content);
+            Assert.Equal(Tag.Content(28), bank.Content);
             Assert.Equal(28, bank.Length);
             Assert.Equal(0x0102, bank.Index);
             Assert.Equal(3, bank.BankNo);
@@ -29,24 +29,24 @@ namespace NfcReadWrite.Tests
         [Fact]
         public void BadCrcAndBlankIndexGiveNull()
         {
-            var image = TagImage.Bank(TagImage.Content(28), 7);
+            var image = Tag.Bank(Tag.Content(28), 7);
             image[5] ^= 0x01;
             Assert.Null(BankInfo.CreatBankInfor(image, 1, 0));
             int index = 0;
             Assert.Null(BankInfo.CreatBankInfor(image, 1, 0, ref index));
 
-            Assert.Null(BankInfo.CreatBankInfor(TagImage.Bank(TagImage.Content(28), 0xFFFF), 1, 0));
+            Assert.Null(BankInfo.CreatBankInfor(Tag.Bank(Tag.Content(28), 0xFFFF), 1, 0));
         }
 
         [Fact]
         public void RefOverloadHandsOutTheIndexEvenForABlankBank()
         {
             int index = 0;
-            var bank = BankInfo.CreatBankInfor(TagImage.Bank(TagImage.Content(12), 42), 1, 0, ref index, true);
+            var bank = BankInfo.CreatBankInfor(Tag.Bank(Tag.Content(12), 42), 1, 0, ref index, true);
             Assert.Equal(42, index);
             Assert.True(bank.NeedWriteAll);
 
-            Assert.Null(BankInfo.CreatBankInfor(TagImage.Bank(TagImage.Content(12), 0xFFFF), 1, 0, ref index));
+            Assert.Null(BankInfo.CreatBankInfor(Tag.Bank(Tag.Content(12), 0xFFFF), 1, 0, ref index));
             Assert.Equal(0xFFFF, index);
         }
 
@@ -62,20 +62,20 @@ namespace NfcReadWrite.Tests
         [Fact]
         public void WithoutCrcCheckKeepsABadCrcBankButNotABlankOne()
         {
-            var image = TagImage.Bank(TagImage.Content(12), 9);
+            var image = Tag.Bank(Tag.Content(12), 9);
             image[image.Length - 1] ^= 0xFF;
             Assert.Equal(9, BankInfo.CreatBankInforWithoutCRCCheck(image, 1, 0).Index);
             int index = 0;
             Assert.NotNull(BankInfo.CreatBankInforWithoutCRCCheck(image, 1, 0, ref index));
             Assert.Equal(9, index);
 
-            Assert.Null(BankInfo.CreatBankInforWithoutCRCCheck(TagImage.Bank(TagImage.Content(12), 0xFFFF), 1, 0));
+            Assert.Null(BankInfo.CreatBankInforWithoutCRCCheck(Tag.Bank(Tag.Content(12), 0xFFFF), 1, 0));
         }
 
         [Fact]
         public void CrcResultOfAnEditedBankIsAccepted()
         {
-            var bank = BankInfo.CreatBankInfor(TagImage.Bank(TagImage.Content(12), 5), 1, 0);
+            var bank = BankInfo.CreatBankInfor(Tag.Bank(Tag.Content(12), 5), 1, 0);
             bank.WriteUInt16Value("4660", 2);
             bank.Index = 6;
 
