@@ -72,8 +72,7 @@ namespace NfcReadWrite.NfcHandle
         public void WriteUInt16Value(string value, int address)
         {
             // This check rejects only a write that would run past the end, so the last two bytes
-            // can be written. The Int16, Int32, string and byte-array writers use a strict "<"
-            // instead, which also refuses a field ending exactly at the end of Content.
+            // can be written, as with the other writers and readers.
             if (address + 2 > Content.Length)
             {
                 throw new ArgumentOutOfRangeException("WriteUInt16Value bank" + BankNo.ToString() + " Address " + address.ToString() + "Content Out of Range ");
@@ -91,7 +90,7 @@ namespace NfcReadWrite.NfcHandle
 
         public void WriteInt16Value(string value, int address)
         {
-            if (address + 2 < Content.Length)
+            if (address + 2 <= Content.Length)
             {
                 Int16 data = System.Convert.ToInt16(value);  //two bytes
                 var content = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(data));
@@ -105,7 +104,7 @@ namespace NfcReadWrite.NfcHandle
 
         public void WriteUIntValue(string value, int address)
         {
-            if (address + 4 < Content.Length)
+            if (address + 4 <= Content.Length)
             {
                 UInt32 data = System.Convert.ToUInt32(value);
                 var content = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int32)data));
@@ -119,7 +118,7 @@ namespace NfcReadWrite.NfcHandle
 
         public void WriteIntValue(string value, int address)
         {
-            if (address + 4 < Content.Length)
+            if (address + 4 <= Content.Length)
             {
                 Int32 data = System.Convert.ToInt32(value);
                 var content = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(data));
@@ -180,7 +179,7 @@ namespace NfcReadWrite.NfcHandle
         /// </summary>
         public void WriteStringValue(string value, int address, int length)
         {
-            if (address + length < Content.Length)
+            if (address + length <= Content.Length)
             {
                 var bytearray = System.Text.Encoding.ASCII.GetBytes(value);
                 int valueByteLength = bytearray.Length;
@@ -205,8 +204,8 @@ namespace NfcReadWrite.NfcHandle
 
         /// <summary>
         /// Parses space-separated hex groups such as "0A1B 2C" into 0A 1B 2C. Each group must have
-        /// an even number of characters. Blank input returns null, which WriteByteArrayValue does
-        /// not guard against.
+        /// an even number of characters. Blank input returns null, which WriteByteArrayValue takes
+        /// as no bytes.
         /// </summary>
         private byte[] GetContentFromString(string text)
         {
@@ -235,8 +234,8 @@ namespace NfcReadWrite.NfcHandle
 
         public void WriteByteArrayValue(string value, int address)
         {
-            var array = GetContentFromString(value);
-            if (address + array.Length < Content.Length)
+            var array = GetContentFromString(value) ?? new byte[0];
+            if (address + array.Length <= Content.Length)
             {
                 Array.Copy(array, 0, this.Content, address, array.Length);
             }
@@ -263,7 +262,7 @@ namespace NfcReadWrite.NfcHandle
 
         public Int16 ReadInt16Value(int address)
         {
-            if (address + 2 < Content.Length)
+            if (address + 2 <= Content.Length)
             {
                 var value = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(Content, address));
                 return (Int16)value;
@@ -276,7 +275,7 @@ namespace NfcReadWrite.NfcHandle
 
         public UInt32 ReadUIntValue(int address)
         {
-            if (address + 4 < Content.Length)
+            if (address + 4 <= Content.Length)
             {
                 var value = (UInt32)IPAddress.NetworkToHostOrder((Int32)BitConverter.ToUInt32(Content, address));
                 return (UInt32)value;
@@ -289,7 +288,7 @@ namespace NfcReadWrite.NfcHandle
 
         public Int32 ReadIntValue(int address)
         {
-            if (address + 4 < Content.Length)
+            if (address + 4 <= Content.Length)
             {
                 var value = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(Content, address));
                 return (Int32)value;
@@ -331,7 +330,7 @@ namespace NfcReadWrite.NfcHandle
 
         public byte[] ReadByteArrayValue(int address, int length)
         {
-            if (address + length < Content.Length)
+            if (address + length <= Content.Length)
             {
                 var array = new byte[length];
                 Array.Copy(Content, address, array, 0, array.Length);

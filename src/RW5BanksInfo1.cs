@@ -264,8 +264,8 @@ namespace NfcReadWrite.NfcHandle
 
 
 		/// <summary>
-		/// The first two characters of the returned data are converted with Convert.ToByte(string)
-		/// and stored in type. A non-empty message means the read failed.
+		/// The first two characters of the returned data are converted from hex with
+		/// Convert.ToByte(string, 16) and stored in type. A non-empty message means the read failed.
 		/// </summary>
 		public bool ReadBackAddressInfo(ref string message, int bankAdd,int length, ref byte type)
 		{
@@ -282,7 +282,7 @@ namespace NfcReadWrite.NfcHandle
 					{
 						return false;
 					}
-					type = Convert.ToByte( str.Substring(0, 2));
+					type = Convert.ToByte( str.Substring(0, 2), 16);
 					return true;
 				}
 			}
@@ -399,6 +399,10 @@ namespace NfcReadWrite.NfcHandle
 			if (writeContentList == null)
 			{
 				writeContentList = new List<WriteContent>();
+			}
+			if (updateBankInfoArray == null)
+			{
+				return;
 			}
 			for (int i = 0; i < updateBankInfoArray.Length; ++i)
 			{
@@ -699,10 +703,10 @@ namespace NfcReadWrite.NfcHandle
 						WriteInt16Value(content.BankNo, content.Value, content.Address);
 						break;
 					case "int":
-						WriteInt16Value(content.BankNo, content.Value, content.Address);
+						WriteIntValue(content.BankNo, content.Value, content.Address);
 						break;
 					case "uint":
-						WriteUInt16Value(content.BankNo, content.Value, content.Address);
+						WriteUIntValue(content.BankNo, content.Value, content.Address);
 						break;
 					case "string":
 						WriteStringValue(content.BankNo, content.Value, content.Address, content.Length);
@@ -749,10 +753,10 @@ namespace NfcReadWrite.NfcHandle
 						WriteInt16Value(content.BankNo, content.Value, content.Address);
 						break;
 					case "int":
-						WriteInt16Value(content.BankNo, content.Value, content.Address);
+						WriteIntValue(content.BankNo, content.Value, content.Address);
 						break;
 					case "uint":
-						WriteUInt16Value(content.BankNo, content.Value, content.Address);
+						WriteUIntValue(content.BankNo, content.Value, content.Address);
 						break;
 					case "string":
 						WriteStringValue(content.BankNo, content.Value, content.Address, content.Length);

@@ -22,7 +22,7 @@ namespace NfcReadWrite.NfcHandle
 
         /// <summary>
         /// The arrays are sized to the bank count only when it is nonzero. With zero banks they
-        /// stay null, and every lookup or loop over them would throw.
+        /// stay null: every lookup in them throws, and the write diff finds nothing.
         /// </summary>
         public RWBankInfo(ConfigureReadWrite cw, UpdateDataPreHanldeFunc updateDataPreHanldeFunc = null)
         {
@@ -389,12 +389,11 @@ namespace NfcReadWrite.NfcHandle
                     {
                         break;
                     }
-                    // Reaching this check means the re-read still failed, so it throws on the
-                    // first failed retry instead of continuing the loop.
-                    if (latestIndex > oldIndex && latestBankInfo == null)
-                    {
-                        throw new Exception("Content Invalid. Maybe you need to keep the NFC reader steady,or power driver to init content");
-                    }
+                }
+                // The newer copy still fails after every re-read.
+                if (latestIndex > oldIndex && latestBankInfo == null)
+                {
+                    throw new Exception("Content Invalid. Maybe you need to keep the NFC reader steady,or power driver to init content");
                 }
                 if (bankConfigure.BackUpAddress != 0)
                 {
@@ -558,10 +557,10 @@ namespace NfcReadWrite.NfcHandle
                     {
                         break;
                     }
-                    if (latestIndex > oldIndex && latestBankInfo == null)
-                    {
-                        throw new Exception("Content Invalid. Maybe you need to keep the NFC reader steady,or power driver to init content");
-                    }
+                }
+                if (latestIndex > oldIndex && latestBankInfo == null)
+                {
+                    throw new Exception("Content Invalid. Maybe you need to keep the NFC reader steady,or power driver to init content");
                 }
                 if (bankConfigure.BackUpAddress != 0)
                 {
@@ -662,6 +661,10 @@ namespace NfcReadWrite.NfcHandle
             if (writeContentList == null)
             {
                 writeContentList = new List<WriteContent>();
+            }
+            if (updateBankInfoArray == null)
+            {
+                return;
             }
             for (int i = 0; i < updateBankInfoArray.Length; i++)
             {
@@ -782,10 +785,10 @@ namespace NfcReadWrite.NfcHandle
                             NFCRWHandle.saveLog(String.Format("{0} ====start==== ", DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff")));
                             var writeRestCountConst = 5;
                             // Up to 5 passes over the whole list. A failed block aborts the pass,
-                            // and the next pass restarts from the first block. findContentIndex is
-                            // not reset between passes, so the progress figure can go past 100.
+                            // and the next pass restarts from the first block and from 0 progress.
                             for (int rwIndex = 0; rwIndex < writeRestCountConst; rwIndex++)
                             {
+                                findContentIndex = 0;
                                 NFCRWHandle.saveLog(String.Format(" {0} ====start{1}==== ", DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss fff"), rwIndex));
                                 foreach (var content in writeContentList)
                                 {
@@ -1191,8 +1194,7 @@ namespace NfcReadWrite.NfcHandle
                     continue;
                 }
                 // Type matching is case-insensitive, and unknown types are silently ignored. "int"
-                // and "uint" are routed to the 16-bit writers, so only two bytes are written for
-                // them.
+                // and "uint" take four bytes each.
                 switch (eachWRContent.Type.ToLower())
                 {
                     case "byte":
@@ -1206,10 +1208,10 @@ namespace NfcReadWrite.NfcHandle
                         WriteInt16Value(eachWRContent.BankNo, eachWRContent.Value, eachWRContent.Address);
                         break;
                     case "int":
-                        WriteInt16Value(eachWRContent.BankNo, eachWRContent.Value, eachWRContent.Address);
+                        WriteIntValue(eachWRContent.BankNo, eachWRContent.Value, eachWRContent.Address);
                         break;
                     case "uint":
-                        WriteUInt16Value(eachWRContent.BankNo, eachWRContent.Value, eachWRContent.Address);
+                        WriteUIntValue(eachWRContent.BankNo, eachWRContent.Value, eachWRContent.Address);
                         break;
                     case "string":
                         WriteStringValue(eachWRContent.BankNo, eachWRContent.Value, eachWRContent.Address, eachWRContent.Length);
@@ -1262,10 +1264,10 @@ namespace NfcReadWrite.NfcHandle
                         WriteInt16Value(eachWRContent.BankNo, eachWRContent.Value, eachWRContent.Address);
                         break;
                     case "int":
-                        WriteInt16Value(eachWRContent.BankNo, eachWRContent.Value, eachWRContent.Address);
+                        WriteIntValue(eachWRContent.BankNo, eachWRContent.Value, eachWRContent.Address);
                         break;
                     case "uint":
-                        WriteUInt16Value(eachWRContent.BankNo, eachWRContent.Value, eachWRContent.Address);
+                        WriteUIntValue(eachWRContent.BankNo, eachWRContent.Value, eachWRContent.Address);
                         break;
                     case "string":
                         WriteStringValue(eachWRContent.BankNo, eachWRContent.Value, eachWRContent.Address, eachWRContent.Length);

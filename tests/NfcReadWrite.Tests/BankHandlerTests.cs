@@ -135,8 +135,22 @@ namespace NfcReadWrite.Tests
             rw.UpdateWriteContent(cw);
             var content = rw.updateBankInfoArray[0].Content;
             Assert.Equal(new byte[] { 0x12, 0x34, 0xFF, 0xFE, 66, 1, (byte)'M', (byte)'1', 0, 0, 0, 0, 0, 0, 0xC0, 0xDE, 0x05 }, content[..17]);
-            Assert.Equal(new byte[] { 0xFE, 0xD4, 0xEA, 0x60 }, content[18..22]);
+            Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFE, 0xD4, 0, 0, 0xEA, 0x60 }, content[18..26]);
             Assert.Equal(Tag.Content(4, 0x90), rw.updateBankInfoArray[1].Content[..4]);
+        }
+
+        [Fact]
+        public void UpdateWithoutArgumentWritesIntAndUIntInFourBytes()
+        {
+            Tag.Write(5, 4);
+            var rw = ReadBanks();
+            rw.UpdateWriteContent();
+            Assert.Equal((-300, 60000u), (rw.ReadIntValue("Torque"), rw.ReadUIntValue("Limit")));
+
+            var rw5 = new RW5BanksInfo1(Tag.Configure());
+            Assert.True(rw5.ReadLoop(Tag.Go));
+            rw5.UpdateWriteContent();
+            Assert.Equal((-300, 60000u), (rw5.ReadIntValue("Torque"), rw5.ReadUIntValue("Limit")));
         }
 
         [Fact]
@@ -205,15 +219,15 @@ namespace NfcReadWrite.Tests
             Assert.Equal(RW5BanksInfo1.WriteResult.OK, rw.WriteLoop(Tag.Go));
             var tag = Tag.Read();
             var main = BankInfo.CreatBankInfor(tag[0..32], 1, 0);
-            Assert.Equal((6, 0x1234), (main.Index, main.ReadUInt16Value(0)));
+            Assert.Equal((6, 0x1234, -300), (main.Index, main.ReadUInt16Value(0), main.ReadIntValue(18)));
             Assert.Equal(5, BankInfo.CreatBankInfor(tag[32..64], 1, 32).Index);
 
-            tag[96] = 0x12;
+            tag[96] = 0x2A;
             System.IO.File.WriteAllBytes(Tag.Path, tag);
             string message = null;
             byte type = 0;
             Assert.True(rw.ReadBackAddressInfo(ref message, 96, 4, ref type));
-            Assert.Equal(12, type);
+            Assert.Equal(0x2A, type);
         }
     }
 }

@@ -187,20 +187,27 @@ namespace NfcReadWrite.Tests
         }
 
         [Fact]
-        public void OtherFieldsMustEndBeforeTheLastByte()
+        public void OtherFieldsMayEndAtTheLastByte()
         {
             var bank = Bank(8);
-            Assert.Throws<ArgumentOutOfRangeException>(() => bank.WriteInt16Value("1", 6));
-            Assert.Throws<ArgumentOutOfRangeException>(() => bank.ReadInt16Value(6));
-            Assert.Throws<ArgumentOutOfRangeException>(() => bank.WriteUIntValue("1", 4));
-            Assert.Throws<ArgumentOutOfRangeException>(() => bank.ReadUIntValue(4));
-            Assert.Throws<ArgumentOutOfRangeException>(() => bank.WriteIntValue("1", 4));
-            Assert.Throws<ArgumentOutOfRangeException>(() => bank.ReadIntValue(4));
-            Assert.Throws<ArgumentOutOfRangeException>(() => bank.WriteStringValue("ab", 6, 2));
-            Assert.Throws<ArgumentOutOfRangeException>(() => bank.WriteByteArrayValue("0102", 6));
-            Assert.Throws<ArgumentOutOfRangeException>(() => bank.ReadByteArrayValue(6, 2));
-            bank.WriteInt16Value("1", 5);
-            bank.WriteIntValue("1", 3);
+            bank.WriteInt16Value("-2", 6);
+            Assert.Equal(-2, bank.ReadInt16Value(6));
+            bank.WriteUIntValue("4000000000", 4);
+            Assert.Equal(4000000000u, bank.ReadUIntValue(4));
+            bank.WriteIntValue("-100000", 4);
+            Assert.Equal(-100000, bank.ReadIntValue(4));
+            bank.WriteStringValue("ab", 6, 2);
+            bank.WriteByteArrayValue("0102", 6);
+            Assert.Equal(new byte[] { 1, 2 }, bank.ReadByteArrayValue(6, 2));
+            Assert.Throws<ArgumentOutOfRangeException>(() => bank.WriteInt16Value("1", 7));
+            Assert.Throws<ArgumentOutOfRangeException>(() => bank.ReadInt16Value(7));
+            Assert.Throws<ArgumentOutOfRangeException>(() => bank.WriteUIntValue("1", 5));
+            Assert.Throws<ArgumentOutOfRangeException>(() => bank.ReadUIntValue(5));
+            Assert.Throws<ArgumentOutOfRangeException>(() => bank.WriteIntValue("1", 5));
+            Assert.Throws<ArgumentOutOfRangeException>(() => bank.ReadIntValue(5));
+            Assert.Throws<ArgumentOutOfRangeException>(() => bank.WriteStringValue("ab", 7, 2));
+            Assert.Throws<ArgumentOutOfRangeException>(() => bank.WriteByteArrayValue("0102", 7));
+            Assert.Throws<ArgumentOutOfRangeException>(() => bank.ReadByteArrayValue(7, 2));
         }
 
         [Fact]

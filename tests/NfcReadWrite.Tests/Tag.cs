@@ -31,7 +31,7 @@ namespace NfcReadWrite.Tests
     { 'Name': 'Code', 'Type': 'byte array', 'BankNo': 1, 'Address': 14, 'Value': 'C0DE' },
     { 'Name': 'Brake', 'Type': 'bit', 'BankNo': 1, 'Address': 16, 'BitIndex': 2, 'AllByteForBitType': '1', 'Value': '1' },
     { 'Name': 'Torque', 'Type': 'int', 'BankNo': 1, 'Address': 18, 'Value': '-300' },
-    { 'Name': 'Limit', 'Type': 'uint', 'BankNo': 1, 'Address': 20, 'Value': '60000' },
+    { 'Name': 'Limit', 'Type': 'uint', 'BankNo': 1, 'Address': 22, 'Value': '60000' },
     { 'Name': 'Serial', 'Type': 'string', 'BankNo': 2, 'Address': 0, 'Length': 4, 'Value': 'XXXX', 'ReadOnly': true } ]
 }";
 
