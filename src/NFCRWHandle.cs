@@ -67,7 +67,7 @@ namespace NfcReadWrite.NfcHandle
         }
         #endregion
 
-        #region Memeber function
+        #region Member function
 
         public void WriteUInt16Value(string value, int address)
         {
@@ -532,7 +532,7 @@ namespace NfcReadWrite.NfcHandle
             return returnBytes;
         }
         #endregion
-    }//end of baninfo
+    }//end of BankInfo
 
     public class NFCRWHandle
     {

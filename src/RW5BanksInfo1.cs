@@ -447,8 +447,8 @@ namespace NfcReadWrite.NfcHandle
 					//只有内容改变的时候才需要对index和CRC进行修改。
 					UInt16 newIndex = (UInt16)(dbankInfo.Index+1);
 					// The index skips 0xFFFF and 0 when it wraps: 5 becomes 6, but 0xFFFE becomes
-					// 1. The comparison at line 330 ignores the wrap, so after it the other copy
-					// looks newer.
+					// 1. The index comparison in ReadBankInfor ignores the wrap, so after it the
+					// other copy looks newer.
 					if (dbankInfo.Index == 0xfffe)
 					{
 						newIndex = 0x01;
@@ -625,7 +625,7 @@ namespace NfcReadWrite.NfcHandle
 						catch (Exception ex)
 						{
 							// After 21 retried exceptions the 22nd is rethrown. A reader
-							// disconnect resets the count at line 575.
+							// disconnect resets the count below.
 							if (tryAgainTime > 20)
 							{
 								throw ex;

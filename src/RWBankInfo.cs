@@ -439,7 +439,7 @@ namespace NfcReadWrite.NfcHandle
                 }
                 // The primary copy is invalid. The backup becomes latest, and the old copy is
                 // rebuilt from the backup bytes but aimed at the primary address, so the next
-                // write repairs the primary. The final true argument presumably marks it for a
+                // write repairs the primary. The final true argument (needWriteAll) marks it for a
                 // full rewrite.
                 if (latestBankInfo == null)
                 {
