@@ -255,8 +255,7 @@ namespace NfcReadWrite.NfcHandle
             {
                 // The bytes are read as big-endian, mirroring WriteUInt16Value; the bytes 01 2C
                 // read back as 300.
-                var value = (UInt16)IPAddress.NetworkToHostOrder((Int16)BitConverter.ToUInt16(Content, address));
-                return (UInt16)value;
+                return (UInt16)IPAddress.NetworkToHostOrder((Int16)BitConverter.ToUInt16(Content, address));
             }
         }
 
@@ -264,8 +263,7 @@ namespace NfcReadWrite.NfcHandle
         {
             if (address + 2 <= Content.Length)
             {
-                var value = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(Content, address));
-                return (Int16)value;
+                return IPAddress.NetworkToHostOrder(BitConverter.ToInt16(Content, address));
             }
             else
             {
@@ -277,8 +275,7 @@ namespace NfcReadWrite.NfcHandle
         {
             if (address + 4 <= Content.Length)
             {
-                var value = (UInt32)IPAddress.NetworkToHostOrder((Int32)BitConverter.ToUInt32(Content, address));
-                return (UInt32)value;
+                return (UInt32)IPAddress.NetworkToHostOrder((Int32)BitConverter.ToUInt32(Content, address));
             }
             else
             {
@@ -290,8 +287,7 @@ namespace NfcReadWrite.NfcHandle
         {
             if (address + 4 <= Content.Length)
             {
-                var value = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(Content, address));
-                return (Int32)value;
+                return IPAddress.NetworkToHostOrder(BitConverter.ToInt32(Content, address));
             }
             else
             {
@@ -410,8 +406,6 @@ namespace NfcReadWrite.NfcHandle
             }//no need to check crc if length is less than 4
             // These overloads skip the comparison, so a bank with a bad CRC is still returned as
             // long as its index is not 0xFFFF.
-            ushort crcResult = BankInfo.Crc16(dataArray, dataLen - 2);
-            ushort crcCheck = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(dataArray, dataLen - 2));
             var dataLength4 = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(dataArray, dataLen - 4));
             if (dataLength4 == 65535)
             {
@@ -474,8 +468,6 @@ namespace NfcReadWrite.NfcHandle
             {
                 throw new ArgumentOutOfRangeException("CreatBankInfor dataArray.Length=" + dataArray.Length.ToString() + "length " + dataLen.ToString());
             }//no need to check crc if length is less than 4
-            ushort crcResult = BankInfo.Crc16(dataArray, dataLen - 2);
-            ushort crcCheck = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(dataArray, dataLen - 2));
             bankIndex = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(dataArray, dataLen - 4));
             if (bankIndex == 65535)
             {
@@ -782,22 +774,7 @@ namespace NfcReadWrite.NfcHandle
         /// </summary>
         public static string ReadNFCData( ref string message, int startAddress = 0, int size = 512, int retryNum = 3)
         {
-            int blockNumber, whole, remain;
             int retry = retryNum;
-            int Readlength = readMaxBlockNumber * rwByteNum;          
-            int readAddress = startAddress;
-            whole = size / Readlength;
-            remain = size % Readlength;
-            if (remain != 0)
-            {
-                whole = size / Readlength + 1;
-            }
-            else
-            {
-                whole = size / Readlength;
-            }
-            remain = whole * Readlength;
-            blockNumber = startAddress / Readlength;
             message = string.Empty;
             StringBuilder WholeData = new StringBuilder(4096);
             for (int j = startAddress; j < startAddress + size; )
@@ -884,7 +861,7 @@ namespace NfcReadWrite.NfcHandle
         /// </summary>
         public static void saveLog(String logContent)
         {
-            string folderPath = Path.Combine(System.Environment.CurrentDirectory, "Log"); ;
+            string folderPath = Path.Combine(System.Environment.CurrentDirectory, "Log");
             if (!Directory.Exists(folderPath))
             {
                 Directory.CreateDirectory(folderPath);
@@ -895,10 +872,7 @@ namespace NfcReadWrite.NfcHandle
             foreach (var f in fileList)
             {
                 DateTime createTime = File.GetCreationTime(f);
-                TimeSpan t1 = new TimeSpan(now.Ticks);
-                TimeSpan t2 = new TimeSpan(createTime.Ticks);
-                TimeSpan t3 = t1.Subtract(t2).Duration();
-                if (t3.Days > 20)
+                if ((now - createTime).Duration().Days > 20)
                 {
                     try
                     {
