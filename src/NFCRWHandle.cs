@@ -380,8 +380,8 @@ namespace NfcReadWrite.NfcHandle
             // The index field sits just before the CRC. 0xFFFF (65535) means the bank holds no
             // data and yields null, the same as a CRC failure, so callers cannot tell the two
             // apart from the return value.
-            var dataLength4 = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(dataArray, dataLen - 4));
-            if (dataLength4 == 65535)
+            var bankIndex = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(dataArray, dataLen - 4));
+            if (bankIndex == 65535)
             {
                 //无数据
                 return null;
@@ -390,7 +390,7 @@ namespace NfcReadWrite.NfcHandle
             // 28-byte Content.
             var contentArray = new byte[dataLen - 4];
             Array.Copy(dataArray, 0, contentArray, 0, contentArray.Length);
-            return new BankInfo(contentArray, address, dataLen - 4, dataLength4, bankNo, needWriteAll);
+            return new BankInfo(contentArray, address, dataLen - 4, bankIndex, bankNo, needWriteAll);
         }
 
         public static BankInfo CreatBankInforWithoutCRCCheck(byte[] dataArray, int bankNo, int address, bool needWriteAll = false)
@@ -406,15 +406,15 @@ namespace NfcReadWrite.NfcHandle
             }//no need to check crc if length is less than 4
             // These overloads skip the comparison, so a bank with a bad CRC is still returned as
             // long as its index is not 0xFFFF.
-            var dataLength4 = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(dataArray, dataLen - 4));
-            if (dataLength4 == 65535)
+            var bankIndex = (ushort)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(dataArray, dataLen - 4));
+            if (bankIndex == 65535)
             {
                 //无数据
                 return null;
             }//no content
             var contentArray = new byte[dataLen - 4];
             Array.Copy(dataArray, 0, contentArray, 0, contentArray.Length);
-            return new BankInfo(contentArray, address, dataLen - 4, dataLength4, bankNo, needWriteAll);
+            return new BankInfo(contentArray, address, dataLen - 4, bankIndex, bankNo, needWriteAll);
         }
 
         public static BankInfo CreatBankInfor(byte[] dataArray, int bankNo, int address, ref int bankIndex, bool needWriteAll = false)
@@ -780,16 +780,16 @@ namespace NfcReadWrite.NfcHandle
             for (int j = startAddress; j < startAddress + size; )
             {
                 StringBuilder myValue = new StringBuilder(4096);
-                int Address = j / rwByteNum;
+                int block = j / rwByteNum;
                 int length = readMaxBlockNumber;
                 // When the start block is not on an 8-block boundary, the chunk length becomes
                 // that remainder instead of the distance to the boundary. Block 3 reads 3 blocks
                 // (3..5), and the next chunk starts at block 6.
-                if (Address % readMaxBlockNumber != 0)
+                if (block % readMaxBlockNumber != 0)
                 {
-                    length = Address % readMaxBlockNumber;
+                    length = block % readMaxBlockNumber;
                 }
-                string cmd = Convert.ToString(Address, 16);
+                string cmd = Convert.ToString(block, 16);
                 // The block-count field holds the count minus one: 07 means 8 blocks.
                 string numberOfBlocks = Convert.ToString(length - 1, 16);
                 // j moves by whole blocks, so the last chunk can read past startAddress + size.

@@ -303,19 +303,19 @@ namespace NfcReadWrite.NfcHandle
 				{
 					return false;
 				}
-				byte[] bankInfo = BankInfo.HexToByte(str, bankConfigure.Length);
+				byte[] bankData = BankInfo.HexToByte(str, bankConfigure.Length);
 				// A length mismatch after hex conversion is treated as a failed read, so the
 				// caller retries.
-				if (bankInfo.Length != bankConfigure.Length)
+				if (bankData.Length != bankConfigure.Length)
 				{
 					return false;
 				}
 				//判断是否是有INdex
-				BankInfo bkInfo = BankInfo.CreatBankInfor(bankInfo, bankConfigure.BankNo, bankConfigure.Address, false);
+				BankInfo bkInfo = BankInfo.CreatBankInfor(bankData, bankConfigure.BankNo, bankConfigure.Address, false);
 
 				message = string.Empty;
 				BankInfo backUpBankInfo = null;
-				byte[] bankInfoBackUp = null;
+				byte[] backUpData = null;
 				// A BackUpAddress of 0 means the bank has no backup copy.
 				if (bankConfigure.BackUpAddress != 0)
 				{
@@ -324,12 +324,12 @@ namespace NfcReadWrite.NfcHandle
 					{
 						return false;
 					}
-					bankInfoBackUp = BankInfo.HexToByte(str, bankConfigure.Length);
-					if (bankInfoBackUp.Length != bankConfigure.Length)
+					backUpData = BankInfo.HexToByte(str, bankConfigure.Length);
+					if (backUpData.Length != bankConfigure.Length)
 					{
 						return false;
 					}
-					backUpBankInfo = BankInfo.CreatBankInfor(bankInfoBackUp, bankConfigure.BankNo, bankConfigure.BackUpAddress, false);
+					backUpBankInfo = BankInfo.CreatBankInfor(backUpData, bankConfigure.BankNo, bankConfigure.BackUpAddress, false);
 				}
 				BankInfo needUpdataInfo = null;
 				if (bankConfigure.BackUpAddress != 0)
@@ -344,18 +344,18 @@ namespace NfcReadWrite.NfcHandle
 					{
 						latestBankInfoArray[index] = backUpBankInfo;
 						//when Increase set oldBankInfoArray value is same to bank info , don't need write 
-						oldBankInfoArray[index] = BankInfo.CreatBankInfor(bankInfoBackUp, bankConfigure.BankNo, bankConfigure.Address, true);
+						oldBankInfoArray[index] = BankInfo.CreatBankInfor(backUpData, bankConfigure.BankNo, bankConfigure.Address, true);
 						// The update image is a separate object built from the chosen bytes. Edits
 						// to it therefore leave latest and old untouched until the diff.
-						needUpdataInfo = BankInfo.CreatBankInfor(bankInfoBackUp, bankConfigure.BankNo, bankConfigure.BackUpAddress, false);
+						needUpdataInfo = BankInfo.CreatBankInfor(backUpData, bankConfigure.BankNo, bankConfigure.BackUpAddress, false);
 					}
 					else if (backUpBankInfo == null)
 					{
 						latestBankInfoArray[index] = bkInfo;
 						// This mirrors the branch above. The valid main bytes are relabelled at
 						// the backup address so the unreadable backup gets rewritten.
-						oldBankInfoArray[index] = BankInfo.CreatBankInfor(bankInfo, bankConfigure.BankNo, bankConfigure.BackUpAddress, true);
-						needUpdataInfo = BankInfo.CreatBankInfor(bankInfo, bankConfigure.BankNo, bankConfigure.Address, false);
+						oldBankInfoArray[index] = BankInfo.CreatBankInfor(bankData, bankConfigure.BankNo, bankConfigure.BackUpAddress, true);
+						needUpdataInfo = BankInfo.CreatBankInfor(bankData, bankConfigure.BankNo, bankConfigure.Address, false);
 					}
 					else
 					{
@@ -366,14 +366,14 @@ namespace NfcReadWrite.NfcHandle
 						{
 							latestBankInfoArray[index] = bkInfo;
 							oldBankInfoArray[index] =  backUpBankInfo;
-							needUpdataInfo = BankInfo.CreatBankInfor(bankInfo, bankConfigure.BankNo, bankConfigure.Address, false);
+							needUpdataInfo = BankInfo.CreatBankInfor(bankData, bankConfigure.BankNo, bankConfigure.Address, false);
 						}
 						else
 						{
 							latestBankInfoArray[index] = backUpBankInfo;
 							//when Increase set oldBankInfoArray value is same to bank info , don't need write 
 							oldBankInfoArray[index] = bkInfo;
-							needUpdataInfo = BankInfo.CreatBankInfor(bankInfoBackUp, bankConfigure.BankNo, bankConfigure.BackUpAddress, false);
+							needUpdataInfo = BankInfo.CreatBankInfor(backUpData, bankConfigure.BankNo, bankConfigure.BackUpAddress, false);
 						}
 					}
 				}
@@ -382,7 +382,7 @@ namespace NfcReadWrite.NfcHandle
 					// Without a backup only the main copy is kept, and old stays null.
 					latestBankInfoArray[index] = bkInfo;
 					oldBankInfoArray[index] = backUpBankInfo;
-					needUpdataInfo = BankInfo.CreatBankInfor(bankInfo, bankConfigure.BankNo, bankConfigure.Address, false);
+					needUpdataInfo = BankInfo.CreatBankInfor(bankData, bankConfigure.BankNo, bankConfigure.Address, false);
 				}
 				updateBankInfoArray[index] = needUpdataInfo;
 				return true;
@@ -458,10 +458,10 @@ namespace NfcReadWrite.NfcHandle
 					// its Index was set. Reading it earlier would checksum the stale bytes.
 					UInt16 crc = dbankInfo.CrcResult;
 					WriteContent WcIndexAndCrc = new WriteContent();
-					BankConfigure configue=GetBankConfigure(sbankInfo.BankNo);
+					BankConfigure bankConfigure=GetBankConfigure(sbankInfo.BankNo);
 					// Index and CRC occupy the last 4 bytes of the bank, high byte first. For
 					// example, index 0x0102 with CRC 0xABCD is written as 01 02 AB CD.
-					WcIndexAndCrc.Address = dbankInfo.Address +configue.Length-4;
+					WcIndexAndCrc.Address = dbankInfo.Address +bankConfigure.Length-4;
 					WcIndexAndCrc.Content = new byte[4];
 					WcIndexAndCrc.Content[0] =(byte)(newIndex >> 8);
 					WcIndexAndCrc.Content[1] = (byte)newIndex;

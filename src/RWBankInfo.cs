@@ -670,7 +670,7 @@ namespace NfcReadWrite.NfcHandle
             {
                 BankInfo sourceBankInfo = sourceBankInfoArray[i];
                 BankInfo destBankInfo = destBankInfoArray[i];
-                bool needUpdateBackUpAddress = false;
+                bool hasChange = false;
                 if (sourceBankInfo == null || destBankInfo == null)
                 {
                     continue;
@@ -698,40 +698,40 @@ namespace NfcReadWrite.NfcHandle
                         // difference.
                         Array.Copy(sourceBankInfo.Content, j, destBankInfo.Content, j, 4);
                         writeContentList.Add(eachWriteContent);
-                        needUpdateBackUpAddress = true;
+                        hasChange = true;
                     }
                     j += 4;
                 }
-                if (needUpdateBackUpAddress)//需要更新舊的Index
+                if (hasChange)//需要更新舊的Index
                 {
                     // The index increments on every write of this copy; 0xFFFE is the ceiling.
                     // With exactly three banks it wraps to 1, otherwise it stays pinned at 0xFFFE.
                     // For example, Index 5 becomes 6, and Index 0xFFFE with three banks becomes 1.
-                    UInt16 _tempIndex = (UInt16)(destBankInfo.Index + 1);
+                    UInt16 newIndex = (UInt16)(destBankInfo.Index + 1);
                     if (destBankInfo.Index == 0xFFFE)
                     {
                         if (sourceBankInfoArray.Length == 3)
-                            _tempIndex = 1;
+                            newIndex = 1;
                         else
-                            _tempIndex = 0xFFFE;
+                            newIndex = 0xFFFE;
                     }
-                    destBankInfo.Index = _tempIndex;
+                    destBankInfo.Index = newIndex;
                     // CrcResult is read after Index is assigned, so the CRC covers the new index
                     // as well as the copied blocks.
                     UInt16 crc = destBankInfo.CrcResult;
-                    WriteContent OldIndex = new WriteContent();
+                    WriteContent indexAndCrc = new WriteContent();
                     BankConfigure bankConfigure = GetBankConfigure(sourceBankInfo.BankNo);
                     // The last 4 bytes of each copy hold the index (big-endian, bytes 0-1) and the
                     // CRC (bytes 2-3). For example, with Length 64 and Address 0x100, the trailer
                     // block is written at 0x13C.
-                    OldIndex.Address = destBankInfo.Address + bankConfigure.Length - 4;
-                    OldIndex.Content = new byte[4];
-                    OldIndex.Content[0] = (byte)(_tempIndex >> 8);
-                    OldIndex.Content[1] = (byte)(_tempIndex);
-                    OldIndex.Content[2] = (byte)(crc >> 8);
-                    OldIndex.Content[3] = (byte)(crc);
+                    indexAndCrc.Address = destBankInfo.Address + bankConfigure.Length - 4;
+                    indexAndCrc.Content = new byte[4];
+                    indexAndCrc.Content[0] = (byte)(newIndex >> 8);
+                    indexAndCrc.Content[1] = (byte)(newIndex);
+                    indexAndCrc.Content[2] = (byte)(crc >> 8);
+                    indexAndCrc.Content[3] = (byte)(crc);
                     Console.WriteLine("CRC = " + crc.ToString("X"));
-                    writeContentList.Add(OldIndex);
+                    writeContentList.Add(indexAndCrc);
                 }
             }
         }
