@@ -608,12 +608,12 @@ namespace NfcReadWrite.NfcHandle
         /// </summary>
         public static bool WriteNFCData(ref string message, byte[] content, int startAddress , int retryNum = 10)
         {
-            if (startAddress % 4 != 0)
+            if (startAddress % rwByteNum != 0)
             {
                 throw new Exception("Write Data Start Address is Wrong");
             }
             int length = content.Length;
-            if (length % 4 != 0)
+            if (length % rwByteNum != 0)
             {
                 throw new Exception("Write Data length is Wrong");
             }
